@@ -1,0 +1,10 @@
+namespace Remote;
+
+public interface IConfigService
+{
+    public LocalConfiguration Config { get; set; }
+
+    public void PersistConfig();
+
+    public void LoadConfig();
+}
