@@ -38,10 +38,11 @@ public interface ITransportService
     /// <summary>
     /// Notifies the server that this remote instance is still alive.
     /// </summary>
+    /// <returns>Server code version.</returns>
     public Task<int?> Heartbeat();
 
     /// <summary>
     /// Requests the configuration from the server.
     /// </summary>
-    public Task<RemoteConfiguration> RequestConfiguration();
+    public Task<RemoteConfiguration?> RequestConfiguration();
 }

@@ -6,20 +6,6 @@ using Polly.Extensions.Http;
 
 namespace Remote;
 
-public interface ITransportService
-{
-    /// <summary>
-    /// Send heartbeat to server.
-    /// </summary>
-    /// <returns>Server code version.</returns>
-    Task<int?> Heartbeat();
-    Task<RemoteConfiguration?> RequestConfiguration();
-    Task ReportResult(int checkId, Dictionary<int, string> channelValues);
-    Task FlushResultCache();
-    void ReportError(Exception exception, int? checkId = null, bool critical = false);
-    void ReportError(string message, int? checkId = null, bool critical = false);
-}
-
 public class TransportService : ITransportService
 {
     private readonly AuthenticatedHttpSender httpSender;
@@ -32,6 +18,12 @@ public class TransportService : ITransportService
     /// Used to prevent error spam when server is down.
     /// </summary>
     public bool TransmitErrors { get; set; } = true;
+
+    public TransportService(AuthenticatedHttpSender httpSender, ILogger<TransportService> logger)
+    {
+        this.httpSender = httpSender;
+        this.logger = logger;
+    }
 
     public async Task<int?> Heartbeat()
     {

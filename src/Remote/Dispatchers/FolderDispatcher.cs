@@ -5,7 +5,7 @@ namespace Remote.Dispatchers;
 
 public static class FolderDispatcher
 {
-    public static Dictionary<int, string> DispatchFolderCheck(string path, string regex)
+    public static Dictionary<int, string> DispatchFolderCheck(string path, string? regex)
     {
         long size = 0;
         uint matches = 0;
