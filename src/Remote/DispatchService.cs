@@ -15,11 +15,9 @@ public class DispatchService(ITransportService transportService, HttpClient http
     {
         Stop();
         cancellation = new CancellationTokenSource();
+        var token = cancellation.Token;
         foreach (var check in configuration.Checks)
-        {
-            var token = cancellation.Token;
             _ = Task.Run(() => RunCheckLoop(check, token));
-        }
     }
 
     public void Stop() => cancellation.Cancel();
