@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
+using Backend.Shared;
 
 namespace Remote.Dispatchers;
 
@@ -42,7 +43,7 @@ public static partial class CpuDispatcher
 
         var result = new Dictionary<int, string>();
 
-        result[0] = (totalCounter.NextValue() / (float)100).ToString(CultureInfo.InvariantCulture);
+        result[BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (totalCounter.NextValue() / (float)100).ToString(CultureInfo.InvariantCulture);
 
         for (var i = 0; i < windowsPerformanceCounters.Length; i++)
         {
@@ -65,7 +66,7 @@ public static partial class CpuDispatcher
         if (sample1 != null && sample2 != null)
         {
             if (sample1.TotalSample != null && sample2.TotalSample != null)
-                result[0] = LinuxCpuSample.GetUsagePercent(sample1.TotalSample, sample2.TotalSample);
+                result[BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = LinuxCpuSample.GetUsagePercent(sample1.TotalSample, sample2.TotalSample);
 
             foreach (var core in sample1.CoreSamples.Keys.Intersect(sample2.CoreSamples.Keys))
             {
@@ -200,7 +201,7 @@ public static partial class CpuDispatcher
                     var total = user + sys;
                     return new Dictionary<int, string>
                     {
-                        [0] = (total / (float)100).ToString(CultureInfo.InvariantCulture)
+                        [BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (total / (float)100).ToString(CultureInfo.InvariantCulture)
                     };
                 }
             }
@@ -224,7 +225,7 @@ public static partial class CpuDispatcher
 
         return new Dictionary<int, string>
         {
-            [0] = cpuUsageTotal.ToString(CultureInfo.InvariantCulture)
+            [BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = cpuUsageTotal.ToString(CultureInfo.InvariantCulture)
         };
     }
 }
