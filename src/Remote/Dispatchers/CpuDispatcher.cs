@@ -43,11 +43,11 @@ public static partial class CpuDispatcher
 
         var result = new Dictionary<int, string>();
 
-        result[BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (totalCounter.NextValue() / (float)100).ToString(CultureInfo.InvariantCulture);
+        result[BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (totalCounter.NextValue() / 100).ToString(CultureInfo.InvariantCulture);
 
         for (var i = 0; i < windowsPerformanceCounters.Length; i++)
         {
-            result[i + 1] = (windowsPerformanceCounters[i].NextValue() / (float)100).ToString(CultureInfo.InvariantCulture);
+            result[i + 1] = (windowsPerformanceCounters[i].NextValue() / 100).ToString(CultureInfo.InvariantCulture);
         }
 
         return result;
@@ -201,7 +201,7 @@ public static partial class CpuDispatcher
                     var total = user + sys;
                     return new Dictionary<int, string>
                     {
-                        [BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (total / (float)100).ToString(CultureInfo.InvariantCulture)
+                        [BuiltinChannels.CPU.CHANNEL_TOTAL_USAGE] = (total / 100).ToString(CultureInfo.InvariantCulture)
                     };
                 }
             }
