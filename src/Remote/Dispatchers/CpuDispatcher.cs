@@ -218,10 +218,10 @@ public static partial class CpuDispatcher
         await Task.Delay(sampleDelay);
 
         var endTime = DateTime.UtcNow;
-        var endCpuUsage = (Process.GetCurrentProcess().TotalProcessorTime - startCpuUsage).TotalMilliseconds;
+        var usedCpuMilliseconds = (Process.GetCurrentProcess().TotalProcessorTime - startCpuUsage).TotalMilliseconds;
         var totalPassedTime = (endTime - startTime).TotalMilliseconds;
 
-        var cpuUsageTotal = endCpuUsage / (Environment.ProcessorCount * totalPassedTime);
+        var cpuUsageTotal = usedCpuMilliseconds / (Environment.ProcessorCount * totalPassedTime);
 
         return new Dictionary<int, string>
         {
