@@ -13,14 +13,14 @@ public static class MemoryDispatcher
     public static async Task<Dictionary<int, string>> DispatchMemoryCheck()
     {
         if (OperatingSystem.IsWindows())
-            return WindowsGetMemoryUsageAsync();
+            return WindowsGetMemoryUsage();
         if (OperatingSystem.IsLinux())
             return await LinuxGetMemoryUsageAsync();
         throw new PlatformNotSupportedException();
     }
 
     [SupportedOSPlatform("windows")]
-    private static Dictionary<int, string> WindowsGetMemoryUsageAsync()
+    private static Dictionary<int, string> WindowsGetMemoryUsage()
     {
         ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT TotalVisibleMemorySize, FreePhysicalMemory FROM Win32_OperatingSystem");
 
