@@ -30,10 +30,10 @@ public interface ITransportService
     /// <summary>
     /// Reports an exception as an error.
     /// </summary>
-    /// <param name="message">The message to report.</param>
+    /// <param name="exception">The exception to report.</param>
     /// <param name="checkId">The ID of the check this error is associated with.</param>
     /// <param name="critical">If this error should be considered critical.</param>
-    public void ReportError(Exception message, int? checkId = null, bool critical = false);
+    public void ReportError(Exception exception, int? checkId = null, bool critical = false);
     
     /// <summary>
     /// Notifies the server that this remote instance is still alive.

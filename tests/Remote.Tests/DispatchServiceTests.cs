@@ -17,7 +17,7 @@ public class DispatchServiceTests
         }
 
         public void ReportError(string message, int? checkId = null, bool critical = false) => Reports.Enqueue((checkId, message));
-        public void ReportError(Exception message, int? checkId = null, bool critical = false) => Reports.Enqueue((checkId, message.ToString()));
+        public void ReportError(Exception exception, int? checkId = null, bool critical = false) => Reports.Enqueue((checkId, exception.ToString()));
         public Task FlushResultCache() => Task.CompletedTask;
         public Task<int?> Heartbeat() => throw new NotSupportedException();
         public Task<RemoteConfiguration?> RequestConfiguration() => throw new NotSupportedException();
