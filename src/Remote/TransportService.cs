@@ -135,7 +135,7 @@ public class TransportService : ITransportService
                 resultCache.InsertRange(0, toSend);
             }
 
-            ReportError($"Couldn't flush result cache", critical: false);
+            ReportError("Couldn't flush result cache", critical: false);
         }
     }
 
