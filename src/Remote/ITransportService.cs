@@ -10,12 +10,12 @@ public interface ITransportService
     public Task ReportResult(int checkId, Dictionary<int, string> channelValues);
 
     /// <summary>
-    /// Flushes all results cached in RAM down the server.
+    /// Flushes all results cached in RAM to the server.
     /// </summary>
     public Task FlushResultCache();
     
     /// <summary>
-    /// If this <see cref="ITransportService"/> transmits, but fails, to report an error should it present itself.
+    /// If this <see cref="ITransportService"/> sends the errors it reports to the server.
     /// </summary>
     public bool TransmitErrors { get; set; }
 

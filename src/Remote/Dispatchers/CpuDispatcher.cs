@@ -29,7 +29,7 @@ public static partial class CpuDispatcher
     {
         var windowsPerformanceCounters = new PerformanceCounter[Environment.ProcessorCount];
 
-        // Message returned to first NextValue() call is invalid. Therefor we make an initial call that we ignore.
+        // The value returned by the first NextValue() call is invalid. Therefore we make an initial call that we ignore.
         var totalCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
         totalCounter.NextValue();
 
